@@ -111,7 +111,7 @@ namespace ShaderStudio
             // flight for the old source.
             asset.Version++;
             // Only wanted effects are queued; others wait until they are wanted.
-            asset.Status = asset.Wanted ? CompileStatus.Waiting : CompileStatus.Idle;
+            asset.Status = asset.Wanted ? CompileStatus.Waiting : CompileStatus.NotCompiled;
             LoadTextures(asset);
             return asset;
         }
