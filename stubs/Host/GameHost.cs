@@ -101,7 +101,7 @@ namespace GameHost
         public const string Help =
             "commands: frames N | wait SECONDS | key [ctrl+|cmd+|shift+]NAME | click TEXT [N] | click #N | set #N VALUE |\n" +
             "          hover #N | mouse down|drag|up X Y | screen | state | scene | quit\n" +
-            "input commands run one frame so their result shows in the next screen.";
+            "input commands run two frames, so the game has run on a moment when the next screen shows.";
 
         /// <summary>Runs one command line and returns what it prints.</summary>
         public string Run(string line)
@@ -135,7 +135,7 @@ namespace GameHost
                 case "quit": Player.Quit(); Quit = true; return "quit";
                 default: throw new ArgumentException("unknown command '" + parts[0] + "'\n" + Help);
             }
-            Player.Frame(FrameTime);
+            Frames(2);
             return "";
         }
 
