@@ -176,7 +176,8 @@ namespace UnityEngine
         internal static List<GuiControl> record = new List<GuiControl>();
         internal static int hovered = -1;
         internal static Rect? windowRect;
-        static int next;
+        static int next, nextOutside;
+        static bool inWindow;
         static string nextName, focusedName;
         static bool dragging;
         static Vector2 dragFrom, dragRectFrom;
@@ -186,17 +187,21 @@ namespace UnityEngine
             skin = ScriptableObject.CreateInstance<GUISkin>();
             matrix = Matrix4x4.identity; color = Color.white; enabled = true; changed = false; tooltip = "";
             record = new List<GuiControl>(); hovered = -1; windowRect = null; next = 0; nextName = focusedName = null; dragging = false;
+            windows.Clear(); moved.Clear();
             GUIUtility.Reset();
         }
 
-        /// <summary>Starts one event's pass over every OnGUI: control indexes count from 0 again.</summary>
-        internal static void BeginPass() { next = 0; record = new List<GuiControl>(); tooltip = ""; origin = new Vector2(); }
+        /// <summary>
+        /// Starts one event's pass over every OnGUI: controls in windows count from 0 again, controls
+        /// outside windows from 1000, so a toast coming or going never renumbers the window.
+        /// </summary>
+        internal static void BeginPass() { next = 0; nextOutside = 1000; record = new List<GuiControl>(); origin = new Vector2(); }
 
         internal static void BeginCall() { enabled = true; changed = false; matrix = Matrix4x4.identity; color = Color.white; }
 
         internal static GuiControl Add(string kind, GUIContent content, string value)
         {
-            var c = new GuiControl { Index = next++, Kind = kind, Text = content != null ? content.text : "", Tooltip = content != null ? content.tooltip : "", Value = value, Enabled = enabled, Name = nextName };
+            var c = new GuiControl { Index = inWindow ? next++ : nextOutside++, Kind = kind, Text = content != null ? content.text : "", Tooltip = content != null ? content.tooltip : "", Value = value, Enabled = enabled, Name = nextName };
             nextName = null;
             record.Add(c);
             if (hovered == c.Index && !string.IsNullOrEmpty(c.Tooltip)) tooltip = c.Tooltip;
@@ -251,15 +256,37 @@ namespace UnityEngine
         public static void Box(Rect position, GUIContent content, GUIStyle style) { Add("box", content, null); }
         public static void DrawTexture(Rect position, Texture image) { }
 
-        /// <summary>Calls func with positions relative to the window; returns the rect as DragWindow left it.</summary>
+        struct WindowCall { public int id; public Rect rect; public WindowFunction func; public Matrix4x4 matrix; public GUISkin skin; }
+        static readonly List<WindowCall> windows = new List<WindowCall>();
+        static readonly Dictionary<int, Vector2> moved = new Dictionary<int, Vector2>();
+
+        /// <summary>
+        /// Registers the window; as in Unity, its function runs after the script's OnGUI returns
+        /// (EndCall). The rect returned carries a move made by DragWindow since the last call.
+        /// </summary>
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
         {
-            var before = origin;
-            windowRect = clientRect;
-            origin = new Vector2(clientRect.x, clientRect.y);
-            func(id);
-            origin = before;
-            return windowRect.Value;
+            Vector2 p;
+            if (moved.TryGetValue(id, out p)) { clientRect.x = p.x; clientRect.y = p.y; moved.Remove(id); }
+            windows.Add(new WindowCall { id = id, rect = clientRect, func = func, matrix = matrix, skin = skin });
+            return clientRect;
+        }
+
+        /// <summary>Runs the windows the script registered, with the matrix and skin they were registered under.</summary>
+        internal static void EndCall()
+        {
+            foreach (var w in windows.ToList())
+            {
+                matrix = w.matrix; skin = w.skin; enabled = true; tooltip = "";
+                windowRect = w.rect;
+                origin = new Vector2(w.rect.x, w.rect.y);
+                inWindow = true;
+                w.func(w.id);
+                inWindow = false;
+                origin = new Vector2();
+                if (windowRect.Value.x != w.rect.x || windowRect.Value.y != w.rect.y) moved[w.id] = new Vector2(windowRect.Value.x, windowRect.Value.y);
+            }
+            windows.Clear();
         }
 
         /// <summary>A mouse-down inside rect starts moving the window; drags move it; mouse-up ends it.</summary>

@@ -60,7 +60,7 @@ namespace UnityEngine
         public static void Click(int control) { input.Enqueue(new Event(EventType.MouseUp) { target = control, screenMouse = Mouse }); }
 
         /// <summary>Text typed into a field (which focuses it), or a value set on a slider.</summary>
-        public static void Set(int control, string value) { input.Enqueue(new Event(EventType.Used) { target = control, input = value, screenMouse = Mouse }); }
+        public static void Set(int control, string value) { input.Enqueue(new Event(EventType.MouseUp) { target = control, input = value, screenMouse = Mouse }); }
 
         public static void Hover(int control) { GUI.hovered = control; }
 
@@ -91,7 +91,7 @@ namespace UnityEngine
             Window = null;
             GUI.windowRect = null;
             GuiPass(repaint);
-            Drawn = GUI.record;
+            Drawn = GUI.record.OrderBy(c => c.Index).ToList();
             Window = GUI.windowRect;
             Tooltip = GUI.tooltip;
         }
@@ -100,7 +100,7 @@ namespace UnityEngine
         {
             Event.current = e;
             GUI.BeginPass();
-            foreach (var b in Scripts()) { GUI.BeginCall(); b.SendMessage("OnGUI"); }
+            foreach (var b in Scripts()) { GUI.BeginCall(); b.SendMessage("OnGUI"); GUI.EndCall(); }
         }
 
         /// <summary>
