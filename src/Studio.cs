@@ -329,6 +329,7 @@ namespace ShaderStudio
                         {
                             prevShowCursor = (bool)showCursorProp.GetValue(null, null);
                             showCursorProp.SetValue(null, true, null);
+                            weSetCursor = true;
                         }
                     }
                     catch { /* keep defaults */ }
@@ -339,11 +340,11 @@ namespace ShaderStudio
                 try
                 {
                     if (weLockedInput && gman != null && lockInputField != null) lockInputField.SetValue(gman, false);
-                    if (showCursorProp != null && LockInputWhileOpen.Value)
+                    if (showCursorProp != null && weSetCursor)
                         showCursorProp.SetValue(null, prevShowCursor, null);
                 }
                 catch { }
-                weLockedInput = false;
+                weLockedInput = weSetCursor = false;
                 // Restores the cursor state captured on open. LateUpdate stops forcing the cursor
                 // once MenuOpen is false.
                 Cursor.lockState = prevLock;
@@ -356,7 +357,7 @@ namespace ShaderStudio
         // Game has no public API for its input-lock flags, so reach in once.
         private System.Reflection.FieldInfo gManField, lockInputField;
         private System.Reflection.PropertyInfo showCursorProp;
-        private bool weLockedInput, prevShowCursor;
+        private bool weLockedInput, prevShowCursor, weSetCursor;
         private CursorLockMode prevLock;
         private bool prevVisible;
 

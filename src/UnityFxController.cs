@@ -108,6 +108,7 @@ public class UnityFxController {
         // A different camera means looking up or adding the layer again.
         if (Layer == null || Layer.gameObject != cam.gameObject) {
             Layer = cam.GetComponent<PostProcessLayer>();
+            weAddedLayer = false;
             if (Layer == null) {
                 var res = Resources.FindObjectsOfTypeAll<PostProcessResources>().FirstOrDefault();
                 if (res == null) { Status = "This camera has no post-processing layer and no resources were found."; return; }
