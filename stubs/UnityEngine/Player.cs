@@ -40,10 +40,11 @@ namespace UnityEngine
             Drawn = new List<GuiControl>(); Window = null; Tooltip = ""; Blits = 0; OpenedUrls.Clear();
         }
 
-        /// <summary>Unloads every object not kept with DontDestroyOnLoad, builds the new scene, then raises sceneLoaded.</summary>
+        /// <summary>Unloads every object not kept with DontDestroyOnLoad and the scene's render settings, builds the new scene, then raises sceneLoaded.</summary>
         public static void LoadScene(string name, Action build)
         {
             foreach (var go in Object.live.OfType<GameObject>().Where(g => !g.keepOnLoad).ToList()) Object.Destroy(go);
+            RenderSettings.Reset(); // lighting and fog belong to the scene
             build();
             SceneManagement.SceneManager.RaiseLoaded(name);
         }
