@@ -1042,9 +1042,9 @@ namespace ShaderStudio
                 ((p.unityFx != null && p.unityFx.Count > 0) ? " · unity fx" : ""), chipStyle);
             GUILayout.FlexibleSpace();
             if (GUILayout.Button(new GUIContent("Load", "Replaces your current stack"), GUILayout.Width(60)))
-            { S.ApplyPreset(p, false); Toast("Loaded preset " + p.name); }
+            { Toast("Loaded preset " + p.name); S.ApplyPreset(p, false); }
             if (GUILayout.Button(new GUIContent("Append", "Adds its effects to the end of your current stack"), GUILayout.Width(70)))
-            { S.ApplyPreset(p, true); Toast("Appended " + p.name); }
+            { Toast("Appended " + p.name); S.ApplyPreset(p, true); }
             if (!p.BuiltIn)
             {
                 bool conf = confirmDelete == p.Path && Time.unscaledTime < confirmUntil;
