@@ -89,7 +89,6 @@ namespace UnityEngine
             foreach (var cam in Camera.allCameras) Render(cam);
             while (input.Count > 0) GuiPass(input.Dequeue());
             var repaint = new Event(EventType.Repaint) { screenMouse = Mouse };
-            Window = null;
             GUI.windowRect = null;
             GuiPass(repaint);
             Drawn = GUI.record.OrderBy(c => c.Index).ToList();
@@ -115,8 +114,9 @@ namespace UnityEngine
             if (!cameraTargets.TryGetValue(cam, out rts))
                 cameraTargets[cam] = rts = Enumerable.Range(0, 3).Select(i => new RenderTexture(Screen.width, Screen.height, 24, RenderTextureFormat.ARGBHalf, RenderTextureReadWrite.Linear) { name = cam.name + (i == 2 ? " depth" : " target " + i) }).ToArray();
             Shader.SetGlobalTexture("_CameraDepthTexture", (cam.depthTextureMode & DepthTextureMode.Depth) != 0 ? rts[2] : null);
-            var effects = cam.gameObject.GetComponents().OfType<Behaviour>().Where(b => b.isActiveAndEnabled && b.GetType().GetMethod("OnRenderImage", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic) != null).ToList();
-            for (int i = 0; i < effects.Count; i++) effects[i].SendMessage("OnRenderImage", rts[i % 2], rts[(i + 1) % 2]);
+            int n = 0;
+            foreach (var b in cam.gameObject.GetComponents().OfType<Behaviour>().Where(b => b.isActiveAndEnabled))
+                if (b.SendMessage("OnRenderImage", rts[n % 2], rts[(n + 1) % 2])) n++;
         }
 
         public static void Quit()
