@@ -138,9 +138,8 @@ namespace ShaderStudio.Tests
             Assert.Contains("Typed   <color=#7f8a99>my_first_shader.hlsl</color>", g.Screen);
             g.Until(() => g.Line("ready") != null);
 
-            Set(g, "my_first_shader.hlsl", "area", "x");
-            g.Run("key Tab");
-            Assert.Contains("area \"x    \"", g.Screen);
+            g.Run("click " + Row(g, "my_first_shader.hlsl", "area").Split(' ')[0], "key Tab");   // a click focuses the area
+            Assert.Contains("area \"// @name Typed\\nfloat4 effect(float2 uv) { return scene(uv); }    \"", g.Screen);
             g.Run("click Revert");
             Assert.Contains("area \"// @name Typed\\n", g.Screen);
             Assert.DoesNotContain("unsaved", g.Screen);

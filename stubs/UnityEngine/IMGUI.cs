@@ -222,10 +222,9 @@ namespace UnityEngine
         {
             var c = Add(kind, new GUIContent(text), null);
             var e = Input(c);
-            if (e != null && e.input != null)
+            if (e != null)      // typing or a click: the field takes the focus
             {
-                if (e.input != text) changed = true;
-                text = e.input;
+                if (e.input != null && e.input != text) { changed = true; text = e.input; }
                 GUIUtility.keyboardControl = c.Index + 1; focusedName = c.Name;
             }
             if (GUIUtility.keyboardControl == c.Index + 1)
