@@ -42,13 +42,14 @@ namespace ShaderStudio
 
         public RenderingTweaks()
         {
-            // Render settings belong to the scene, so a new scene forces a fresh capture, and
-            // lights from the old scene are forgotten. Quality settings are global and keep their
-            // capture.
-            UnityEngine.SceneManagement.SceneManager.sceneLoaded += (_, __) =>
+            // Render settings belong to the active scene, so a new one forces a fresh capture (an
+            // additive load keeps it), and lights from the old scene are forgotten. Lights that
+            // survive the load keep their captured originals. Quality settings are global and keep
+            // their capture.
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += (_, mode) =>
             {
-                rsCaptured = false;
-                lights.Clear();
+                if (mode == UnityEngine.SceneManagement.LoadSceneMode.Single) rsCaptured = false;
+                foreach (var l in new System.Collections.Generic.List<Light>(lights.Keys)) if (l == null) lights.Remove(l);
             };
         }
 

@@ -171,15 +171,19 @@ namespace ShaderStudio.Tests
             using (var g = new TestGame())
             {
                 Do(g, "key F8", "click Rendering", "click Lights", "set {Brightness|1} 2", "click Field of view");
-                new UnityEngine.GameObject("Torch").AddComponent<UnityEngine.Light>();
+                var torch = new UnityEngine.GameObject("Torch");
+                torch.AddComponent<UnityEngine.Light>();
+                UnityEngine.Object.DontDestroyOnLoad(torch);                // a light that survives scene loads
                 g.Host.Wait(1.2f);
                 Assert.Contains("\"Torch\": Point intensity=2 ", g.State);
                 g.Run("scene");
                 g.Host.Wait(1.2f);
                 Assert.Contains("\"Sun\": Directional intensity=2.4", g.State);
+                Assert.Contains("\"Torch\": Point intensity=2 ", g.State);   // scaled from its original once, not twice
                 Assert.Contains("\"Main Camera\": fov=90", g.State);
                 Do(g, "click Lights", "click Field of view");
                 Assert.Contains("\"Sun\": Directional intensity=1.2", g.State);
+                Assert.Contains("\"Torch\": Point intensity=1 ", g.State);
                 Assert.Contains("\"Main Camera\": fov=75", g.State);
             }
         }
