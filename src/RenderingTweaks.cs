@@ -181,7 +181,9 @@ namespace ShaderStudio
                 hdrWas = s.hdrOverride; msaaWas = s.msaaOverride;
                 // Applied just before each cull, after the frame's updates, so game scripts that
                 // set the FOV every frame don't win.
-                if (s.fovOverride && !fovHooked) { Camera.onPreCull += OnPreCull; fovHooked = true; }
+                // The FOV is read again as the override switches on, so turning it off gives back
+                // whatever the game set since.
+                if (s.fovOverride && !fovHooked) { oFov = cam.fieldOfView; Camera.onPreCull += OnPreCull; fovHooked = true; }
                 if (!s.fovOverride && fovHooked)
                 {
                     Camera.onPreCull -= OnPreCull; fovHooked = false;
