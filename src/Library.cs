@@ -82,6 +82,7 @@ namespace ShaderStudio
             foreach (var id in Assets.Keys.Where(k => !seen.Contains(k)).ToList())
             {
                 ReleasePrograms(Assets[id]);
+                foreach (var t in Assets[id].Textures) if (t != null) UnityEngine.Object.Destroy(t);
                 Assets.Remove(id);
             }
         }
@@ -145,11 +146,12 @@ namespace ShaderStudio
                 // slot empty rather than stale.
                 if (a.Textures[u.Slot] != null) { UnityEngine.Object.Destroy(a.Textures[u.Slot]); a.Textures[u.Slot] = null; a.TexturePtrs[u.Slot] = IntPtr.Zero; }
                 if (!File.Exists(withinShader)) continue;
+                Texture2D tex = null;
                 try
                 {
                     // A 2x2 placeholder that LoadImage resizes. The last argument makes it linear,
                     // so no sRGB conversion is applied.
-                    var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false, true);
+                    tex = new Texture2D(2, 2, TextureFormat.RGBA32, false, true);
                     if (tex.LoadImage(File.ReadAllBytes(withinShader), false))
                     {
                         tex.wrapMode = TextureWrapMode.Repeat;
@@ -159,8 +161,9 @@ namespace ShaderStudio
                         // The native pointer is taken after Apply, once the pixels are uploaded.
                         a.TexturePtrs[u.Slot] = tex.GetNativeTexturePtr();
                     }
+                    else UnityEngine.Object.Destroy(tex);
                 }
-                catch (Exception ex) { Plugin.Log.LogWarning("Texture load failed " + withinShader + ": " + ex.Message); }
+                catch (Exception ex) { if (a.Textures[u.Slot] != tex) UnityEngine.Object.Destroy(tex); Plugin.Log.LogWarning("Texture load failed " + withinShader + ": " + ex.Message); }
             }
         }
 
@@ -176,7 +179,7 @@ namespace ShaderStudio
 
         // ---------- compilation queue ----------
 
-        struct Job { public EffectAsset Asset; public int Version; public string[] Sources; public string File; }
+        struct Job { public EffectAsset Asset; public int Version; public string[] Sources; public string File; public ShaderDef Def; }
         /// <summary>
         /// Workers on the thread pool fill the results queue, and Tick drains it on the Unity
         /// thread, both under resultLock.
@@ -209,7 +212,7 @@ namespace ShaderStudio
                     }
                     var job = new Job
                     {
-                        Asset = a, Version = a.Version, File = a.Def.FileName,
+                        Asset = a, Version = a.Version, File = a.Def.FileName, Def = a.Def,
                         Sources = new string[a.Def.Passes.Count],
                     };
                     for (int p = 0; p < job.Sources.Length; p++)
@@ -274,7 +277,7 @@ namespace ShaderStudio
                 string msgs;
                 try { programs[i] = Native.Compile(job.Sources[i], job.File, out msgs); }
                 catch (Exception e) { programs[i] = 0; msgs = e.Message; }
-                if (programs[i] == 0) { sb.AppendLine("[pass " + job.Asset.Def.Passes[i].Entry + "]"); sb.AppendLine(msgs); break; }
+                if (programs[i] == 0) { sb.AppendLine("[pass " + job.Def.Passes[i].Entry + "]"); sb.AppendLine(msgs); break; }
                 if (!string.IsNullOrEmpty(msgs) && i == 0) warn.AppendLine(msgs);
             }
             lock (resultLock)
