@@ -211,10 +211,14 @@ namespace ShaderStudio
             // The size is stored before the font is created, so the fast-path check above matches
             // on the next call.
             monoSize = S.EditorFontSize.Value;
+            // The code styles change size, so the editor measures its widest line again.
+            edLineCount = -1;
             try
             {
                 // The first installed font from this list is used. If creation throws, codeStyle
-                // gets a null font and falls back to the skin's default.
+                // gets a null font and falls back to the skin's default. The font of the old size
+                // is destroyed first.
+                if (mono != null) UnityEngine.Object.Destroy(mono);
                 mono = Font.CreateDynamicFontFromOSFont(
                     new[] { "Consolas", "Cascadia Mono", "Courier New", "Lucida Console" }, monoSize);
             }
