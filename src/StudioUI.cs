@@ -9,7 +9,6 @@ using System.Globalization;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 using Path = System.IO.Path;
-using s = System.String;
 
 namespace ShaderStudio
 {
@@ -27,7 +26,7 @@ namespace ShaderStudio
         /// The index order must match the switch in DrawWindow. Other code jumps to tabs by number:
         /// 1 is Library, 2 is Code Editor and 3 is Presets.
         /// </summary>
-        private static readonly s[] Tabs = { "Effects", "Library", "Code Editor", "Presets", "Unity FX", "Rendering", "Settings & Help" };
+        private static readonly string[] Tabs = { "Effects", "Library", "Code Editor", "Presets", "Unity FX", "Rendering", "Settings & Help" };
 
         // ------------------------------------------------------------- styles
         private GUISkin skin;
@@ -38,7 +37,7 @@ namespace ShaderStudio
         private int monoSize;
 
         // toast
-        private s toastText;
+        private string toastText;
         private float toastUntil;
 
         // scroll positions
@@ -50,7 +49,7 @@ namespace ShaderStudio
         private Rect resizeWin;
 
         // two-click delete confirmation
-        private s confirmDelete;
+        private string confirmDelete;
         /// <summary>
         /// confirmDelete holds "__stack", an asset id or a preset path. A second click on the same
         /// button within 3 seconds confirms the delete, and arming another button replaces the
@@ -62,15 +61,15 @@ namespace ShaderStudio
         /// This holds the text being typed into each number box, keyed by the same string that
         /// names the control.
         /// </summary>
-        private readonly Dictionary<s, s> numBuf = new Dictionary<s, s>();
-        private s search = "";
-        private s category = "All";
-        private s newShaderName = "My Shader";
+        private readonly Dictionary<string, string> numBuf = new Dictionary<string, string>();
+        private string search = "";
+        private string category = "All";
+        private string newShaderName = "My Shader";
 
         // editor state
-        private s edId;
-        private s edText = "";
-        private s edLineNumbers = "";          // cached "1\n2\n3..." (rebuilt on load/typing)
+        private string edId;
+        private string edText = "";
+        private string edLineNumbers = "";          // cached "1\n2\n3..." (rebuilt on load/typing)
         private bool edDirty;
         /// <summary>
         /// -1 marks the line numbers and widest-line width as stale; the editor rebuilds them on
@@ -81,15 +80,15 @@ namespace ShaderStudio
         private bool edPicker;
 
         // presets
-        private s presetName = "My Preset", presetDesc = "";
+        private string presetName = "My Preset", presetDesc = "";
         private bool presetIncRendering = true, presetIncUnity = true;
 
         // unity fx
-        private readonly HashSet<s> fxExpanded = new HashSet<s>();
+        private readonly HashSet<string> fxExpanded = new HashSet<string>();
 
         public StudioUI(Studio s) { S = s; }
 
-        public void Toast(s msg)
+        public void Toast(string msg)
         {
             // Every toast is also written to the log.
             toastText = msg;
@@ -359,9 +358,9 @@ namespace ShaderStudio
         // tiny control helpers (sliders with a type-in box)
         // -----------------------------------------------------------------
 
-        public static s Nice(s s) => UnityFxController.Nice(s.TrimEnd('_'));
+        public static string Nice(string s) => UnityFxController.Nice(s.TrimEnd('_'));
 
-        private bool SliderRow(s label, s tip, ref float v, float min, float max, s key, float step = 0f, float labelW = 170f)
+        private bool SliderRow(string label, string tip, ref float v, float min, float max, string key, float step = 0f, float labelW = 170f)
         {
             bool changed = false;
             GUILayout.BeginHorizontal();
@@ -376,12 +375,12 @@ namespace ShaderStudio
             }
 
             GUI.SetNextControlName(key);
-            s buf;
+            string buf;
             // While this box has focus, the raw text the user typed is kept even when it doesn't
             // parse yet, such as "-" or "0.". Otherwise the text is regenerated from v.
             if (!numBuf.TryGetValue(key, out buf) || GUI.GetNameOfFocusedControl() != key)
                 buf = v.ToString(step >= 1 ? "0" : "0.###", System.Globalization.CultureInfo.InvariantCulture);
-            s nb = GUILayout.TextField(buf, GUILayout.Width(62));
+            string nb = GUILayout.TextField(buf, GUILayout.Width(62));
             if (nb != buf)
             {
                 numBuf[key] = nb;
@@ -398,7 +397,7 @@ namespace ShaderStudio
             return changed;
         }
 
-        private bool ColorRow(s label, s tip, float[] v, bool alpha, s key)
+        private bool ColorRow(string label, string tip, float[] v, bool alpha, string key)
         {
             bool changed = false;
             GUILayout.BeginHorizontal();
@@ -423,7 +422,7 @@ namespace ShaderStudio
             return changed;
         }
 
-        private bool EnumRow(s label, s tip, ref int v, s[] names)
+        private bool EnumRow(string label, string tip, ref int v, string[] names)
         {
             GUILayout.BeginHorizontal();
             GUILayout.Label(new GUIContent(label, tip), GUILayout.Width(170));
@@ -570,7 +569,7 @@ namespace ShaderStudio
             if (removeAt >= 0) { S.Stack.RemoveAt(removeAt); S.Dirty = true; }
         }
 
-        private s StatusLine()
+        private string StatusLine()
         {
             if (S.NativeFailed) return "Custom shaders unavailable";
             int work = S.ActiveInstances().Count;
@@ -583,7 +582,7 @@ namespace ShaderStudio
             return sb;
         }
 
-        private static s AssetStatus(EffectAsset a)
+        private static string AssetStatus(EffectAsset a)
         {
             switch (a.Status)
             {
@@ -597,7 +596,7 @@ namespace ShaderStudio
             }
         }
 
-        private static s Trim(s s, int lines)
+        private static string Trim(string s, int lines)
         {
             if (string.IsNullOrEmpty(s)) return "";
             var ls = s.Replace("\r", "").Split('\n').Where(l => l.Trim().Length > 0).ToArray();
@@ -721,7 +720,7 @@ namespace ShaderStudio
             { S.Lib.Scan(true); Toast("Shader folders rescanned."); }
             GUILayout.EndHorizontal();
 
-            var cats = new List<s>() { "All", "Yours" };
+            var cats = new List<string>() { "All", "Yours" };
             cats.AddRange(S.Lib.Assets.Values.Select(a => a.Def.Category).Distinct().OrderBy(c => c));
             // A stored category that no longer exists falls back to index 0, "All".
             int ci = Mathf.Max(0, cats.IndexOf(category));
@@ -788,7 +787,7 @@ namespace ShaderStudio
             catch (Exception e) { Toast("Could not create shader: " + e.Message); }
         }
 
-        private static void OpenPath(s p)
+        private static void OpenPath(string p)
         {
             // Backslashes become forward slashes for the file URL, and failures are ignored.
             try { Application.OpenURL("file:///" + p.Replace('\\', '/')); } catch { }
@@ -798,7 +797,7 @@ namespace ShaderStudio
         // Code editor
         // -----------------------------------------------------------------
 
-        public void OpenEditor(s id)
+        public void OpenEditor(string id)
         {
             var a = S.Lib.Get(id);
             if (a == null) return;
@@ -921,7 +920,7 @@ namespace ShaderStudio
             // This name must match the focus check above, because the Tab handling only runs while
             // this control holds focus.
             GUI.SetNextControlName("ss_code");
-            s nt = GUILayout.TextArea(edText, codeStyle, GUILayout.ExpandWidth(true), GUILayout.MinWidth(edMaxWidth), GUILayout.MinHeight(edHeight));
+            string nt = GUILayout.TextArea(edText, codeStyle, GUILayout.ExpandWidth(true), GUILayout.MinWidth(edMaxWidth), GUILayout.MinHeight(edHeight));
             if (nt != edText) { edText = nt; edDirty = true; edLineCount = -1; }
 
             GUILayout.EndHorizontal();
@@ -942,7 +941,7 @@ namespace ShaderStudio
 
         private static readonly Regex RxErr = new Regex(@"^.*?\((\d+),(\d+)(?:-\d+)?\):\s*(error|warning)\s*(\w+)?:\s*(.*)$", RegexOptions.Multiline);
 
-        private static s PrettyErrors(s s)
+        private static string PrettyErrors(string s)
         {
             var sb = new StringBuilder();
             foreach (var line in s.Replace("\r", "").Split('\n'))
@@ -1234,7 +1233,7 @@ namespace ShaderStudio
         // -----------------------------------------------------------------
 
         /// <summary>A checkbox-titled settings group: the checkbox switches that whole group on/off.</summary>
-        private bool Group(s title, ref bool flag, s tip)
+        private bool Group(string title, ref bool flag, string tip)
         {
             GUILayout.BeginVertical(card);
             bool on = GUILayout.Toggle(flag, new GUIContent("  " + title, tip), h2Style);
@@ -1341,7 +1340,7 @@ namespace ShaderStudio
         {
             scHelp = GUILayout.BeginScrollView(scHelp);
             // In this verbatim string, doubled quotes stand for one quote character.
-            const s HelpText =
+            const string HelpText =
 @"Every effect is a plain HLSL file (DirectX shader code) - the same idea as Godot's shader language.
 Write a function that returns the new color of a pixel:
 
