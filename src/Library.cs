@@ -127,32 +127,32 @@ namespace ShaderStudio
                 // Lookup order: next to the shader (or an absolute path), then the user folder,
                 // then the built-in folder. If none exists the first candidate is kept, and the
                 // slot stays empty.
-                string withinShader = Path.IsPathRooted(f) ? f : Path.Combine(dir, f);
-                if (!File.Exists(withinShader))
+                string texPath = Path.IsPathRooted(f) ? f : Path.Combine(dir, f);
+                if (!File.Exists(texPath))
                 {
                     string user = Path.Combine(UserDir, f);
-                    if (File.Exists(user)) withinShader = user;
+                    if (File.Exists(user)) texPath = user;
                 }
-                if (!File.Exists(withinShader))
+                if (!File.Exists(texPath))
                 {
                     string bi = Path.Combine(BuiltInDir, f);
-                    if (File.Exists(bi)) withinShader = bi;
+                    if (File.Exists(bi)) texPath = bi;
                 }
                 // A texture whose resolved path is unchanged is kept, even if the image file
                 // itself changed.
-                if (a.TextureFiles[u.Slot] == withinShader && a.Textures[u.Slot] != null) continue;
-                a.TextureFiles[u.Slot] = withinShader;
+                if (a.TextureFiles[u.Slot] == texPath && a.Textures[u.Slot] != null) continue;
+                a.TextureFiles[u.Slot] = texPath;
                 // The old texture is destroyed before loading, so an unreadable file leaves the
                 // slot empty rather than stale.
                 if (a.Textures[u.Slot] != null) { UnityEngine.Object.Destroy(a.Textures[u.Slot]); a.Textures[u.Slot] = null; a.TexturePtrs[u.Slot] = IntPtr.Zero; }
-                if (!File.Exists(withinShader)) continue;
+                if (!File.Exists(texPath)) continue;
                 Texture2D tex = null;
                 try
                 {
                     // A 2x2 placeholder that LoadImage resizes. The last argument makes it linear,
                     // so no sRGB conversion is applied.
                     tex = new Texture2D(2, 2, TextureFormat.RGBA32, false, true);
-                    if (tex.LoadImage(File.ReadAllBytes(withinShader), false))
+                    if (tex.LoadImage(File.ReadAllBytes(texPath), false))
                     {
                         tex.wrapMode = TextureWrapMode.Repeat;
                         tex.filterMode = FilterMode.Bilinear;
@@ -163,7 +163,7 @@ namespace ShaderStudio
                     }
                     else UnityEngine.Object.Destroy(tex);
                 }
-                catch (Exception ex) { if (a.Textures[u.Slot] != tex) UnityEngine.Object.Destroy(tex); Plugin.Log.LogWarning("Texture load failed " + withinShader + ": " + ex.Message); }
+                catch (Exception ex) { if (a.Textures[u.Slot] != tex) UnityEngine.Object.Destroy(tex); Plugin.Log.LogWarning("Texture load failed " + texPath + ": " + ex.Message); }
             }
         }
 

@@ -520,7 +520,7 @@ namespace ShaderStudio
                 for (int t = 0; t < 4; t++)
                     Native.SS_SetUserTexture(t, a.Textures[t] != null ? a.TexturePtrs[t] : IntPtr.Zero);
 
-                var params24 = inst.Pack(def);
+                var parameters = inst.Pack(def);
                 for (int p = 0; p < def.Passes.Count; p++)
                 {
                     bool final = def.IsFinalPass(p);
@@ -531,7 +531,7 @@ namespace ShaderStudio
                     int ph = Mathf.Max(1, Mathf.RoundToInt(h * s));
                     // ActiveInstances already dropped Mix <= 0. The clamp caps values above 1.
                     Native.SS_AddPass(a.Programs[p], pw, ph, final ? 1 : 0,
-                        Mathf.Clamp(inst.Mix, 0f, 1f), params24, params24.Length);
+                        Mathf.Clamp(inst.Mix, 0f, 1f), parameters, parameters.Length);
                 }
             }
 

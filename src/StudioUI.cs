@@ -403,10 +403,10 @@ namespace ShaderStudio
             GUILayout.BeginHorizontal();
             GUILayout.Label(new GUIContent(label, tip), GUILayout.Width(170));
             // The swatch shows RGB only; alpha is never previewed.
-            var prev = GUILayoutUtility.GetRect(48, 18, GUILayout.Width(48));
+            var swatch = GUILayoutUtility.GetRect(48, 18, GUILayout.Width(48));
             var oldC = GUI.color;
             GUI.color = new Color(v[0], v[1], v[2], 1f);
-            GUI.DrawTexture(prev, white);
+            GUI.DrawTexture(swatch, white);
             GUI.color = oldC;
             GUILayout.Space(6);
             var comps = alpha ? new[] { "R", "G", "B", "A" } : new[] { "R", "G", "B" };
@@ -572,14 +572,14 @@ namespace ShaderStudio
         private string StatusLine()
         {
             if (S.NativeFailed) return "Custom shaders unavailable";
-            int work = S.ActiveInstances().Count;
-            var sb = S.NativeOk ? "DX11 ready" : "starting...";
-            sb += "  ·  " + work + " active";
-            if (work > 0) sb += "  ·  CPU " + S.LastFrameMs.ToString("0.00") + " ms";
+            int active = S.ActiveInstances().Count;
+            var status = S.NativeOk ? "DX11 ready" : "starting...";
+            status += "  ·  " + active + " active";
+            if (active > 0) status += "  ·  CPU " + S.LastFrameMs.ToString("0.00") + " ms";
             // Only assets flagged Wanted are counted as compiling.
             int compiling = S.Lib.Assets.Values.Count(a => a.Wanted && (a.Status == CompileStatus.Compiling || a.Status == CompileStatus.Waiting));
-            if (compiling > 0) sb += "  ·  compiling " + compiling + "...";
-            return sb;
+            if (compiling > 0) status += "  ·  compiling " + compiling + "...";
+            return status;
         }
 
         private static string AssetStatus(EffectAsset a)
@@ -648,12 +648,12 @@ namespace ShaderStudio
                     // Float4 colors get an alpha slider; other colors show RGB only.
                     if (u.IsColor) return ColorRow(label, u.Tooltip, v, u.Type == UType.Float4, key);
                     // vectors: one row per component
-                    bool vBool = false;
+                    bool changed = false;
                     GUILayout.Label(new GUIContent(label, u.Tooltip));
                     string[] compNames = { "x", "y", "z", "w" };
                     for (int c = 0; c < u.Components; c++)
-                        vBool |= SliderRow("      " + compNames[c], u.Tooltip, ref v[c], u.Min, u.Max, key + "/" + c, u.Step);
-                    return vBool;
+                        changed |= SliderRow("      " + compNames[c], u.Tooltip, ref v[c], u.Min, u.Max, key + "/" + c, u.Step);
+                    return changed;
             }
         }
 

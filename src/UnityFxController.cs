@@ -64,9 +64,9 @@ public class UnityFxController {
             // The effect's on/off switch is handled through its own enabled field, not as a
             // parameter.
             if (f.Name == "enabled") continue;
-            var pointerField = f.FieldType.GetField("value");
-            if (pointerField == null) continue;
-            var pi = new ParamInfo { Field = f, ValueType = pointerField.FieldType, Label = Nice(f.Name) };
+            var valueField = f.FieldType.GetField("value");
+            if (valueField == null) continue;
+            var pi = new ParamInfo { Field = f, ValueType = valueField.FieldType, Label = Nice(f.Name) };
             var rng = f.GetCustomAttributes(typeof(RangeAttribute), true).FirstOrDefault() as RangeAttribute;
             if (rng != null) { pi.HasRange = true; pi.Min = rng.min; pi.Max = rng.max; }
             var min = f.GetCustomAttributes(true).FirstOrDefault(a => a.GetType().Name == "MinAttribute");
