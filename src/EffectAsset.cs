@@ -20,9 +20,9 @@ namespace ShaderStudio
         /// <summary>
         /// Four texture slots. A texture uniform's Slot indexes these arrays and must be 0 to 3.
         /// </summary>
-        public readonly Texture2D[] Textures = new Texture2D[4];
-        public readonly System.IntPtr[] TexturePtrs = new System.IntPtr[4];
-        public readonly string[] TextureFiles = new string[4];
+        public readonly Texture2D[] Textures = new Texture2D[ShaderDef.MaxTextures];
+        public readonly System.IntPtr[] TexturePtrs = new System.IntPtr[ShaderDef.MaxTextures];
+        public readonly string[] TextureFiles = new string[ShaderDef.MaxTextures];
 
         public string Id { get { return Def.Id; } }
         /// <summary>

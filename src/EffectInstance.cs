@@ -15,7 +15,7 @@ namespace ShaderStudio
         /// <summary>
         /// 32 slots of 4 floats; a uniform's Slot must be below 32.
         /// </summary>
-        [NonSerialized] public float[] Packed = new float[32 * 4];
+        [NonSerialized] public float[] Packed = new float[ShaderDef.MaxUniformSlots * 4];
         public bool Expanded;
 
         static int uidCounter;

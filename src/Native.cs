@@ -22,16 +22,16 @@ namespace ShaderStudio
         /// Call none of these before Load returns true; loading by full path first lets Mono
         /// resolve them by module name.
         /// </summary>
-        [DllImport("ShaderStudioNative")] public static extern int SS_Init(IntPtr unityTexture);
-        [DllImport("ShaderStudioNative")] public static extern int SS_IsReady();
-        [DllImport("ShaderStudioNative")] static extern int SS_Compile(byte[] source, byte[] entry, byte[] fileName, byte[] err, int errLen);
-        [DllImport("ShaderStudioNative")] public static extern void SS_Release(int program);
-        [DllImport("ShaderStudioNative")] public static extern void SS_BeginFrame(IntPtr src, IntPtr dst, IntPtr depth, int w, int h, float[] globals, int nGlobals);
-        [DllImport("ShaderStudioNative")] public static extern void SS_SetUserTexture(int slot, IntPtr tex);
-        [DllImport("ShaderStudioNative")] public static extern void SS_AddPass(int program, int w, int h, int isFinal, float mix, float[] parameters, int nParams);
-        [DllImport("ShaderStudioNative")] public static extern void SS_EndFrame(int serial);
-        [DllImport("ShaderStudioNative")] public static extern IntPtr SS_GetRenderEventFunc();
-        [DllImport("ShaderStudioNative")] static extern int SS_PopLog(byte[] buf, int len);
+        [DllImport(Dll)] public static extern int SS_Init(IntPtr unityTexture);
+        [DllImport(Dll)] public static extern int SS_IsReady();
+        [DllImport(Dll)] static extern int SS_Compile(byte[] source, byte[] entry, byte[] fileName, byte[] err, int errLen);
+        [DllImport(Dll)] public static extern void SS_Release(int program);
+        [DllImport(Dll)] public static extern void SS_BeginFrame(IntPtr src, IntPtr dst, IntPtr depth, int w, int h, float[] globals, int nGlobals);
+        [DllImport(Dll)] public static extern void SS_SetUserTexture(int slot, IntPtr tex);
+        [DllImport(Dll)] public static extern void SS_AddPass(int program, int w, int h, int isFinal, float mix, float[] parameters, int nParams);
+        [DllImport(Dll)] public static extern void SS_EndFrame(int serial);
+        [DllImport(Dll)] public static extern IntPtr SS_GetRenderEventFunc();
+        [DllImport(Dll)] static extern int SS_PopLog(byte[] buf, int len);
 
         public static bool Loaded { get; private set; }
         public static string LoadError { get; private set; }

@@ -517,7 +517,7 @@ namespace ShaderStudio
                 var def = a.Def;
                 // All four slots are set for every effect, so one effect's textures never carry
                 // over to the next.
-                for (int t = 0; t < 4; t++)
+                for (int t = 0; t < ShaderDef.MaxTextures; t++)
                     Native.SS_SetUserTexture(t, a.Textures[t] != null ? a.TexturePtrs[t] : IntPtr.Zero);
 
                 var parameters = inst.Pack(def);

@@ -293,7 +293,7 @@ namespace ShaderStudio
 
         private void DrawWindow(int id)
         {
-            GUI.Label(new Rect(12, 5, 500, 22), "SHADER STUDIO  <size=11><color=#8090a0>v1.2.0   " +
+            GUI.Label(new Rect(12, 5, 500, 22), "SHADER STUDIO  <size=11><color=#8090a0>v" + Plugin.VERSION + "   " +
                 S.MenuKey.Value + " close  ·  " + S.ToggleKey.Value + " effects on/off</color></size>",
                 new GUIStyle(titleStyle) { richText = true });
 
@@ -1375,7 +1375,7 @@ Avoid naming uniforms like built-in functions (scene, contrast, saturation, luma
             if (SliderRow("Code font size", null, ref fs, 9, 28, "h/fs", 1)) S.EditorFontSize.Value = Mathf.RoundToInt(fs);
             S.LockInputWhileOpen.Value = GUILayout.Toggle(S.LockInputWhileOpen.Value, " Freeze the player while this menu is open");
             S.FlipY.Value = GUILayout.Toggle(S.FlipY.Value, " Flip shaders vertically (only if directional effects look upside-down)");
-            GUILayout.Label("Hotkeys: " + S.MenuKey.Value + " menu, " + S.ToggleKey.Value + " effects on/off  (change them in BepInEx/config/com.telsavan.shaderstudio.cfg)", dimStyle);
+            GUILayout.Label("Hotkeys: " + S.MenuKey.Value + " menu, " + S.ToggleKey.Value + " effects on/off  (change them in BepInEx/config/" + Plugin.GUID + ".cfg)", dimStyle);
             GUILayout.Space(6);
             GUILayout.Label("Camera", h2Style);
             GUILayout.BeginHorizontal();
