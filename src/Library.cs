@@ -218,10 +218,7 @@ namespace ShaderStudio
                     for (int p = 0; p < job.Sources.Length; p++)
                         job.Sources[p] = a.Def.Generate(p, Prelude, true);
                     a.Status = CompileStatus.Compiling;
-                    {
-                        var j = job;
-                        ThreadPool.QueueUserWorkItem(delegate { RunJob(j); });
-                    }
+                    ThreadPool.QueueUserWorkItem(delegate { RunJob(job); });
                 }
             }
 

@@ -491,8 +491,7 @@ namespace ShaderStudio
                 if (asset != null)
                 {
                     GUILayout.Label(asset.Def.Category, chipStyle, GUILayout.Width(100));
-                    var st = AssetStatus(asset);
-                    GUILayout.Label(st, asset.Status == CompileStatus.Error ? errStyle
+                    GUILayout.Label(AssetStatus(asset), asset.Status == CompileStatus.Error ? errStyle
                         : asset.Status == CompileStatus.Ok ? okStyle : warnStyle, GUILayout.Width(110));
                 }
 

@@ -31,8 +31,7 @@ public class UnityFxController {
     private void EnsureTypes() {
         if (EffectTypes.Count > 0) return;
         try {
-            var pm = PostProcessManager.instance;
-            foreach (var t in pm.settingsTypes.Keys) EffectTypes.Add(t);
+            foreach (var t in PostProcessManager.instance.settingsTypes.Keys) EffectTypes.Add(t);
         } catch {}
         if (EffectTypes.Count == 0) {
             foreach (var a in AppDomain.CurrentDomain.GetAssemblies()) {
@@ -212,8 +211,7 @@ public class UnityFxController {
             foreach (var p in Params(t)) {
                 var ov = p.Field.GetValue(s) as ParameterOverride;
                 if (ov == null) continue;
-                var valObj = ov.GetType().GetField("value").GetValue(ov);
-                var arr = ToArray(valObj);
+                var arr = ToArray(ov.GetType().GetField("value").GetValue(ov));
                 if (arr == null) continue;
                 o.p[p.Field.Name] = new FxParamData { o = ov.overrideState, v = arr };
             }
