@@ -179,7 +179,7 @@ namespace ShaderStudio
 
         // ---------- compilation queue ----------
 
-        struct Job { public EffectAsset Asset; public int Version; public string[] Sources; public string File; public ShaderDef Def; }
+        struct Job { public EffectAsset Asset; public int Version; public string[] Sources; public ShaderDef Def; }
         /// <summary>
         /// Workers on the thread pool fill the results queue, and Tick drains it on the Unity
         /// thread, both under resultLock.
@@ -212,7 +212,7 @@ namespace ShaderStudio
                     }
                     var job = new Job
                     {
-                        Asset = a, Version = a.Version, File = a.Def.FileName, Def = a.Def,
+                        Asset = a, Version = a.Version, Def = a.Def,
                         Sources = new string[a.Def.Passes.Count],
                     };
                     for (int p = 0; p < job.Sources.Length; p++)
@@ -272,7 +272,7 @@ namespace ShaderStudio
             for (int i = 0; i < job.Sources.Length; i++)
             {
                 string msgs;
-                try { programs[i] = Native.Compile(job.Sources[i], job.File, out msgs); }
+                try { programs[i] = Native.Compile(job.Sources[i], job.Def.FileName, out msgs); }
                 catch (Exception e) { programs[i] = 0; msgs = e.Message; }
                 if (programs[i] == 0) { sb.AppendLine("[pass " + job.Def.Passes[i].Entry + "]"); sb.AppendLine(msgs); break; }
                 if (!string.IsNullOrEmpty(msgs) && i == 0) warn.AppendLine(msgs);
