@@ -43,13 +43,12 @@ namespace ShaderStudio
         public RenderingTweaks()
         {
             // Render settings belong to the active scene, so a new one forces a fresh capture (an
-            // additive load keeps it), and lights from the old scene are forgotten. Lights that
-            // survive the load keep their captured originals. Quality settings are global and keep
-            // their capture.
+            // additive load keeps it). Lights destroyed with the old scene are skipped and dropped
+            // by the next light scan, and lights that survive the load keep their captured
+            // originals. Quality settings are global and keep their capture.
             UnityEngine.SceneManagement.SceneManager.sceneLoaded += (_, mode) =>
             {
                 if (mode == UnityEngine.SceneManagement.LoadSceneMode.Single) rsCaptured = false;
-                foreach (var l in new System.Collections.Generic.List<Light>(lights.Keys)) if (l == null) lights.Remove(l);
             };
         }
 
